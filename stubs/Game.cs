@@ -128,7 +128,7 @@ public static class GameScene
         quickMenu.mainButtonsPanel.SetActive(false);
         Rect("Resume", quickMenu.mainButtonsPanel.transform, new(192, 32), new(0, 1), new(16, -56), typeof(Button));
         quickMenu.interactTipText = new GameObject("InteractTip", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-        quickMenu.interactTipText.font = new TMP_FontAsset { name = "GameFont" };
+        quickMenu.interactTipText.font = new TMP_FontAsset();
         return quickMenu;
     }
 

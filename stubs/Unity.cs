@@ -56,7 +56,6 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        /// <summary>Awake and OnEnable run at once on an active object.</summary>
         public Component AddComponent(Type type)
         {
             var component = (Component)Activator.CreateInstance(type, true);
@@ -82,7 +81,6 @@ namespace UnityEngine
             if (was != activeInHierarchy) Propagate(value);
         }
 
-        /// <summary>Runs Awake/OnEnable or OnDisable through the active part of the tree.</summary>
         internal void Propagate(bool enable)
         {
             foreach (var behaviour in components.OfType<Behaviour>().ToList())
@@ -168,7 +166,6 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal List<Transform> children = [];
-        // Unannotated, as in Unity: null for a root object.
         public Transform parent { get; internal set; } = null!;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -194,33 +191,13 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, pivot = new(0.5f, 0.5f), sizeDelta, anchoredPosition;
+        public Vector2 anchorMin, anchorMax, pivot = new(0.5f, 0.5f), sizeDelta, anchoredPosition, offsetMin, offsetMax;
         public Vector3 localScale = new(1, 1, 1);
-
-        // The edges relative to the anchors; setting one edge keeps the other in place.
-        public Vector2 offsetMin
-        {
-            get => new(anchoredPosition.x - sizeDelta.x * pivot.x, anchoredPosition.y - sizeDelta.y * pivot.y);
-            set => SetEdges(value, offsetMax);
-        }
-
-        public Vector2 offsetMax
-        {
-            get => new(anchoredPosition.x + sizeDelta.x * (1 - pivot.x), anchoredPosition.y + sizeDelta.y * (1 - pivot.y));
-            set => SetEdges(offsetMin, value);
-        }
-
-        private void SetEdges(Vector2 min, Vector2 max)
-        {
-            sizeDelta = max - min;
-            anchoredPosition = new(min.x + sizeDelta.x * pivot.x, min.y + sizeDelta.y * pivot.y);
-        }
 
         internal Vector2 Size => parent is RectTransform p
             ? new(p.Size.x * (anchorMax.x - anchorMin.x) + sizeDelta.x, p.Size.y * (anchorMax.y - anchorMin.y) + sizeDelta.y)
             : sizeDelta;
 
-        /// <summary>Maps a point of this rectangle's space into its parent's.</summary>
         internal Vector2 ToParent(Vector2 point)
         {
             var size = parent is RectTransform p ? p.Size : Vector2.zero;
@@ -264,7 +241,6 @@ namespace UnityEngine
         public static Vector2 zero => new(0, 0);
         public static Vector2 one => new(1, 1);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     }
 
     public struct Vector3(float x, float y, float z)
