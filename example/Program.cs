@@ -126,7 +126,8 @@ public static class Program
     {
         EngineLoop.Tick();
         var path = Environment.GetEnvironmentVariable(SpeechFileVariable);
-        if (path == null || !File.Exists(path)) return;
+        // Only a file that has grown since the last frame is opened.
+        if (path == null || new FileInfo(path) is not { Exists: true } info || info.Length <= speechRead) return;
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = speechRead };
         var text = new StreamReader(file).ReadToEnd();
         text = text.Substring(0, text.LastIndexOf('\n') + 1);

@@ -60,9 +60,9 @@ namespace BepInEx.Bootstrap
         public static void LoadPlugins(string dllPath)
         {
             var manager = new GameObject("BepInEx_Manager");
-            foreach (var type in Assembly.LoadFrom(dllPath).GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
+            foreach (var (type, metadata) in Assembly.LoadFrom(dllPath).GetTypes()
+                .Select(t => (t, t.GetCustomAttribute<BepInPlugin>())).Where(p => p.Item2 != null))
             {
-                var metadata = type.GetCustomAttribute<BepInPlugin>();
                 new ManualLogSource("BepInEx").LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
                 manager.AddComponent(type);
             }
