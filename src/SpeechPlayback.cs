@@ -24,9 +24,10 @@ internal sealed class SpeechPlayback(ManualLogSource logger)
     private const int QueueCapacity = 8;
     private const string Ready = "ready";
     /// <summary>
-    /// Speak blocks, so "ready" is written only after the previous line has finished. Any script
-    /// error ends the process, which Update notices through HasExited. The script contains no
-    /// double quotes, so it fits inside the double-quoted -Command argument.
+    /// Speak blocks, so "ready" is written only after the previous line has finished. Where that
+    /// voice is not installed the default voice speaks. Any other script error ends the process,
+    /// which Update notices through HasExited. The script contains no double quotes, so it fits
+    /// inside the double-quoted -Command argument.
     /// </summary>
     private const string SpeechWorker = """
 
@@ -35,7 +36,7 @@ $ErrorActionPreference = 'Stop'
 Add-Type -AssemblyName System.Speech
 $speaker = [System.Speech.Synthesis.SpeechSynthesizer]::new()
 try {
-    $speaker.SelectVoice('Microsoft David Desktop')
+    try { $speaker.SelectVoice('Microsoft David Desktop') } catch { }
     $speaker.Rate = 2
     $speaker.SetOutputToDefaultAudioDevice()
     [Console]::WriteLine('ready')
