@@ -160,26 +160,26 @@ public sealed class Plugin : BaseUnityPlugin
         // can be cast to each other in StageChatAudioMode and RefreshChatAudioDropdown.
         dropdown.AddOptions(new List<string>(Enum.GetNames(typeof(ChatAudioMode))));
 
-        var dropdownRow = (RectTransform)dropdown.transform;
+        var dropdownTransform = (RectTransform)dropdown.transform;
         // The dropdown is half as wide and its centre is placed half a width left of the
         // accessibility control's right edge. For example, width 300 becomes 150, and a right edge
         // at 200 gives x 125, so with a centred pivot both right edges line up.
-        var dropdownWidth = dropdownRow.sizeDelta.x * 0.5f;
+        var dropdownWidth = dropdownTransform.sizeDelta.x * 0.5f;
         var dropdownRight = RectTransformUtility.CalculateRelativeRectTransformBounds(
             accessibilityRow, dropdownControl).max.x;
-        dropdownRow.sizeDelta = new(dropdownWidth, dropdownRow.sizeDelta.y - 6);
-        dropdownRow.anchoredPosition = new(dropdownRight - dropdownWidth * 0.5f, 0);
+        dropdownTransform.sizeDelta = new(dropdownWidth, dropdownTransform.sizeDelta.y - 6);
+        dropdownTransform.anchoredPosition = new(dropdownRight - dropdownWidth * 0.5f, 0);
         var navigation = dropdown.navigation;
         navigation.mode = Navigation.Mode.Automatic;
         dropdown.navigation = navigation;
-        var toggle = accessibilityOption.GetComponent<Button>();
+        var accessibilityButton = accessibilityOption.GetComponent<Button>();
         // When the accessibility button uses explicit navigation, its down link is pointed at the
         // new dropdown so a keyboard or controller can reach it.
-        if (toggle != null && toggle.navigation.mode == Navigation.Mode.Explicit)
+        if (accessibilityButton != null && accessibilityButton.navigation.mode == Navigation.Mode.Explicit)
         {
-            var toggleNavigation = toggle.navigation;
-            toggleNavigation.selectOnDown = dropdown;
-            toggle.navigation = toggleNavigation;
+            var accessibilityNavigation = accessibilityButton.navigation;
+            accessibilityNavigation.selectOnDown = dropdown;
+            accessibilityButton.navigation = accessibilityNavigation;
         }
 
         chatAudioDropdown = dropdown;
@@ -370,14 +370,14 @@ public sealed class Plugin : BaseUnityPlugin
                 typeof(RectTransform),
                 typeof(Image),
                 typeof(Button));
-            var button = (RectTransform)buttonObject.transform;
-            button.SetParent(panel.transform, false);
+            var buttonTransform = (RectTransform)buttonObject.transform;
+            buttonTransform.SetParent(panel.transform, false);
             // The button is anchored to the panel's top-left corner, inset 16 units, and sized 192
             // by 32.
-            button.anchorMin = button.anchorMax = new(0, 1);
-            button.pivot = new(0, 1);
-            button.anchoredPosition = new(16, -16);
-            button.sizeDelta = new(192, 32);
+            buttonTransform.anchorMin = buttonTransform.anchorMax = new(0, 1);
+            buttonTransform.pivot = new(0, 1);
+            buttonTransform.anchoredPosition = new(16, -16);
+            buttonTransform.sizeDelta = new(192, 32);
 
             var image = buttonObject.GetComponent<Image>();
             image.color = new(0.3f, 0.17f, 0.09f, 0.98f);
@@ -390,7 +390,7 @@ public sealed class Plugin : BaseUnityPlugin
                 typeof(RectTransform),
                 typeof(TextMeshProUGUI));
             var label = labelObject.GetComponent<TextMeshProUGUI>();
-            label.rectTransform.SetParent(button, false);
+            label.rectTransform.SetParent(buttonTransform, false);
             label.rectTransform.anchorMin = Vector2.zero;
             label.rectTransform.anchorMax = Vector2.one;
             // Zero offsets with full anchors stretch the label over the whole button.
